@@ -1,0 +1,16 @@
+/*
+ * Entry point that returns the exit code from Command.Run.
+ */
+using System.Xml.Serialization;
+
+namespace GTX4CMD
+{
+	class Program
+	{
+		static int Main(string[] args)
+		{
+			Command cmd = new Command();
+			return cmd.Run(args);
+		}
+	}
+}
