@@ -365,9 +365,10 @@ internal class Command
         // ただいま原稿裏面の印刷を行っています
         Option.uiReserved1 |= (int)GTOPTION1.BACK_PAPER;
 
+        int result;
         if (Option.byInk != 2)
         {
-            PrintFile(szPrinter, Option, rcImage, szFile, bWhite, angle);
+            result = PrintFile(szPrinter, Option, rcImage, szFile, bWhite, angle);
         }
         else
         {
@@ -375,7 +376,7 @@ internal class Command
             string szFileName = Option.szFileName;
             
             Option.szFileName = tmp1;
-            int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
             result = GTApi.ReversalData(tmp1, tmp2, Option.byDoublePrint);
@@ -390,7 +391,7 @@ internal class Command
             File.Delete(tmp2);
         }
 
-        return 0;
+        return result;
     }
 
     private int PrintFile_Poly(string szPrinter, GTOPTION Option, Rectangle rcImage, string szFile, bool bWhite, double angle)
@@ -440,7 +441,7 @@ internal class Command
         File.Delete(tmp1);
         File.Delete(tmp2);
 
-        return 0;
+        return result;
     }
 
     private int PrintFile_MMB(string szPrinter, GTOPTION Option, Rectangle rcImage, string szFile, bool bWhite, double angle)

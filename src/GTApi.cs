@@ -114,6 +114,78 @@ public struct GTDATA
 	}
 };
 
+/// <summary>
+/// The print options that print loads from its XML file and hands to OpenPrinter by value, laid
+/// out like GTDATA.
+/// </summary>
+[Serializable, StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
+public struct GTOPTION
+{
+	[MarshalAs(UnmanagedType.ByValTStr, SizeConst = GTDATA.FileNameLen)]
+	public String szFileName;
+	[MarshalAs(UnmanagedType.ByValTStr, SizeConst = GTDATA.FileNameLen)]
+	public String szTransFile;
+	[MarshalAs(UnmanagedType.ByValTStr, SizeConst = GTDATA.JobNameLen)]
+	public String szJobName;
+	public byte byPlatenSize;
+	public byte byResolution;
+	public byte byInk;
+	public byte byWInkVer;
+	public byte byHighlight;
+	public byte byChoke;
+	public byte byDoublePrint;
+	public byte byTransLayer;
+	public bool bPause;
+	public bool bDivide;
+	public bool bMultiple;
+	public bool bUniPrint;
+	public int uiReserved1;
+	public int uiReserved2;
+
+	/// <summary>
+	/// The argument is ignored: empty strings, byWInkVer 1 and every other field 0, as GTDATA(int).
+	/// </summary>
+	public GTOPTION(int dummy)
+	{
+		szFileName = "";
+		szTransFile = "";
+		szJobName = "";
+		byPlatenSize = 0;
+		byResolution = 0;
+		byInk = 0;
+		byWInkVer = 1;
+		byHighlight = 0;
+		byChoke = 0;
+		byDoublePrint = 0;
+		byTransLayer = 0;
+		bPause = false;
+		bDivide = false;
+		bMultiple = false;
+		bUniPrint = false;
+		uiReserved1 = 0;
+		uiReserved2 = 0;
+	}
+};
+
+// Flags that Command ORs into GTOPTION.uiReserved1.
+public enum GTOPTION1
+{
+	MMC = CmdApi.ConfigMMC,
+	BACK_PAPER = CmdApi.ConfigReversal,
+}
+
+// The nType values of ControlPrinter, numbered from 0.
+public enum GTCTRL
+{
+	CIRCULATION,
+	AUTOCLEANING,
+	PRINTDISABLE,
+	PRINTENABLE,
+	MENULOCK,
+	MENUUNLOCK,
+	FLUSH,
+}
+
 class GTApi
 {
 	[DllImport("GTX4Api.dll", EntryPoint="GTX4CheckStatus")]

@@ -81,6 +81,22 @@ partial class Utility
 		return set;
 	}
 
+	static TYPE ApplyDefaultsForMissingXmlElements<TYPE>(string file, TYPE value)
+	{
+		System.Collections.Generic.Dictionary<string, object> defaults;
+		if (!XmlElementDefaultTable.TryGetValue(typeof(TYPE), out defaults)) { return value; }
+
+		var names = LoadXmlElementNameSet(file);
+		// A struct such as GTOPTION is changed through a boxed copy.
+		object boxed = value;
+		foreach (var pair in defaults)
+		{
+			var field = typeof(TYPE).GetField(pair.Key);
+			if (names == null || !names.Contains(ResolveXmlElementName(field))) { field.SetValue(boxed, pair.Value); }
+		}
+		return (TYPE)boxed;
+	}
+
 	static string ResolveXmlElementName(System.Reflection.FieldInfo field)
 	{
 		var attr = field.GetCustomAttribute<System.Xml.Serialization.XmlElementAttribute>();
