@@ -1,8 +1,7 @@
 #!/usr/bin/env bash
 # Runs bin/GTX4CMD.exe (and the stand-in bin/libGTX4Api.so) as a user does, in a temporary
 # folder with a printer folder printers/127.0.0.1; `make test` builds both and runs this.
-# tests/rgb.png: 20x10 at 600 dpi, top half red, bottom half white; tests/rgba.png: top half
-# opaque blue, bottom half transparent.
+# tests/rgb.png: 20x10 at 600 dpi, its top left quarter red, the rest white; tests/rgba.png: top half opaque blue, bottom half transparent.
 export TZ=UTC
 root=$(cd "$(dirname "$0")/.." && pwd)
 work=$(mktemp -d)
@@ -32,6 +31,8 @@ fields() {
 }
 # box JOB: the preview's size, and the size and place of what is inked in it
 box() { gt extract -A "$1" -I box.png > /dev/null && identify -format '%wx%h %@' box.png; }
+# corner: the colour at the top left of the image in the last box
+corner() { identify -format '%[pixel:p{4190,0}]' box.png; }
 option() { sed "$1" option.xml > "$2"; }
 option 's:<byInk>0:<byInk>2:' both.xml
 option 's:<byInk>0:<byInk>2:; s:<bPause>false:<bPause>true:; s:<byHighlight>0:<byHighlight>7:' poly.xml
@@ -49,15 +50,15 @@ code -3201 print -X other.xml -I rgb.png -A job.arx4 -R 1000
 
 # print to a job file, and extract
 code 0 print -X option.xml -I rgb.png -A job.arx4 -R 1000
-check "print: centred at the top" "8400x10 20x5+4190+0" "$(box job.arx4)"
+check "print: centred at the top" "8400x10 10x5+4190+0 srgb(255,0,0)" "$(box job.arx4) $(corner)"
 check "print: header" "szJobName=rgb.png byInk=0 byWInkVer=1 szPlatenSize=14x16 " \
 	"$(fields job.arx4 szJobName byInk byWInkVer szPlatenSize)"
 gt print -X option.xml -I rgb.png -A job.arx4 -R 1000 -L 01000200
-check "print -L" "8400x482 20x5+236+472" "$(box job.arx4)"
+check "print -L" "8400x482 10x5+236+472" "$(box job.arx4)"
 gt print -X option.xml -I rgb.png -A job.arx4 -R 1000 -L 100,200 -D 90
-check "print -D" "8400x487 5x20+246+467" "$(box job.arx4)"
+check "print -D" "8400x487 5x10+246+467" "$(box job.arx4)"
 gt print -X option.xml -I rgb.png -A job.arx4 -R 1000 -O -127,127
-check "print -O" "8400x310 20x5+3890+300" "$(box job.arx4)"
+check "print -O" "8400x310 10x5+3890+300" "$(box job.arx4)"
 gt print -X option.xml -I rgb.png -A job.arx4 -S 00850042
 check "print -S" "8400x99" "$(box job.arx4 | cut -d' ' -f1)"
 gt print -X option.xml -I rgb.png -A job.arx4 -R 1000 -W
@@ -91,6 +92,7 @@ check "print -POLY" "byInk=2 byHighlight=7 " "$(fields poly.arx4 byInk byHighlig
 code -1108 print -X both.xml -I rgb.png -A poly.arx4 -R 1000 -POLY
 code 0 print -X rev.xml -I rgb.png -A rev.arx4 -R 1000 -REVERSAL
 check "print -REVERSAL" "byInk=2 byDoublePrint=1 " "$(fields rev.arx4 byInk byDoublePrint)"
+check "print -REVERSAL: mirrored" "8400x10 10x5+4200+0" "$(box rev.arx4)"
 code -1119 print -X both.xml -I rgb.png -A rev.arx4 -R 1000 -REVERSAL
 
 # merge and separate
