@@ -427,21 +427,26 @@ internal class Command
 
         Option.szFileName = tmp1;
         Option.byHighlight = 5;
-        int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
-        if (result < 0) return result;
+        try
+        {
+            int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            if (result < 0) return result;
 
-        result = GTApi.PolyEData(tmp1, tmp2, phush);
-        if (result < 0) return result;
+            result = GTApi.PolyEData(tmp1, tmp2, phush);
+            if (result < 0) return result;
 
-        if (szFileName == null)
-            result = GTApi.PrintData(szPrinter, tmp2, Option.szJobName.IsNullOrEmpty() ? "No Name" : Option.szJobName);
-        else
-            File.Copy(tmp2, szFileName, true);
+            if (szFileName == null)
+                result = GTApi.PrintData(szPrinter, tmp2, Option.szJobName.IsNullOrEmpty() ? "No Name" : Option.szJobName);
+            else
+                File.Copy(tmp2, szFileName, true);
 
-        File.Delete(tmp1);
-        File.Delete(tmp2);
-
-        return result;
+            return result;
+        }
+        finally
+        {
+            File.Delete(tmp1);
+            File.Delete(tmp2);
+        }
     }
 
     private int PrintFile_MMB(string szPrinter, GTOPTION Option, Rectangle rcImage, string szFile, bool bWhite, double angle)
@@ -468,29 +473,34 @@ internal class Command
 
         Option.szFileName = tmp1;
         Option.byChoke = 10;
-        int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
-        if (result < 0) return result;
+        try
+        {
+            int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            if (result < 0) return result;
 
-        result = GTApi.SeparateData(tmp1, tmp2, tmp3);
-        if (result < 0) return result;
+            result = GTApi.SeparateData(tmp1, tmp2, tmp3);
+            if (result < 0) return result;
 
-        Option.byChoke = (byte)nChoke;
-        result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
-        if (result < 0) return result;
+            Option.byChoke = (byte)nChoke;
+            result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            if (result < 0) return result;
 
-        result = GTApi.StackData_MMB(tmp2, tmp1, 0, (byte)Option.byHighlight, tmp3);
-        if (result < 0) return result;
+            result = GTApi.StackData_MMB(tmp2, tmp1, 0, (byte)Option.byHighlight, tmp3);
+            if (result < 0) return result;
 
-        if (szFileName == null)
-            result = GTApi.PrintData(szPrinter, tmp3, Option.szJobName.IsNullOrEmpty() ? "No Name" : Option.szJobName);
-        else
-            File.Copy(tmp3, szFileName, true);
+            if (szFileName == null)
+                result = GTApi.PrintData(szPrinter, tmp3, Option.szJobName.IsNullOrEmpty() ? "No Name" : Option.szJobName);
+            else
+                File.Copy(tmp3, szFileName, true);
 
-        File.Delete(tmp1);
-        File.Delete(tmp2);
-        File.Delete(tmp3);
-
-        return result;
+            return result;
+        }
+        finally
+        {
+            File.Delete(tmp1);
+            File.Delete(tmp2);
+            File.Delete(tmp3);
+        }
     }
 
     private int PrintFile(string szPrinter, GTOPTION Option, Rectangle rcImage, string szFile, bool bWhite, double angle)
@@ -543,7 +553,11 @@ internal class Command
             Option.szFileName = tmp1;
             result = PrintImage("Brother GTX-4 FileOutput", Option, rcImage, angle, BitmapAlpha(Image));
             if (result < 0)
+            {
+                Image.Dispose();
+                File.Delete(tmp1);
                 return result;
+            }
 
             Option.byTransLayer = 0x02;
             Option.szTransFile = tmp1;
@@ -554,6 +568,7 @@ internal class Command
             File.Delete(tmp1);
         }
 
+        Image.Dispose();
         return result;
     }
 
@@ -689,6 +704,9 @@ internal class Command
         }
 
         gra.Dispose();
+        tempBmp.Dispose();
+        if (bmpImage != null)
+            bmpImage.Dispose();
         result = GTApi.ClosePrinter(hPrint);
 
         return result;

@@ -241,9 +241,9 @@ public static class PointsExtensions {
     }
 
     public static Rectangle Spread(this RectangleF rect) {
-        int left   = rect.Left.Spread();
+        int left   = (int)Math.Floor(rect.Left);
         int right  = rect.Right.Spread();
-        int top    = rect.Top.Spread();
+        int top    = (int)Math.Floor(rect.Top);
         int bottom = rect.Bottom.Spread();
         return new Rectangle(left, top, right - left, bottom - top);
     }

@@ -113,9 +113,8 @@ partial class Utility
 		{
 			System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(TYPE));
 			// false overwrites an existing file instead of appending.
-			System.IO.StreamWriter sw = new System.IO.StreamWriter(file, false, new System.Text.UTF8Encoding(false));
-			xs.Serialize(sw, value);
-			sw.Close();
+			using (System.IO.StreamWriter sw = new System.IO.StreamWriter(file, false, new System.Text.UTF8Encoding(false)))
+				xs.Serialize(sw, value);
 			bResult = true;
 		}
 		catch

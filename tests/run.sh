@@ -37,6 +37,7 @@ option() { sed "$1" option.xml > "$2"; }
 option 's:<byInk>0:<byInk>2:' both.xml
 option 's:<byInk>0:<byInk>2:; s:<bPause>false:<bPause>true:; s:<byHighlight>0:<byHighlight>7:' poly.xml
 option 's:<byInk>0:<byInk>2:; s:<bPause>false:<bPause>true:; s:<byDoublePrint>0:<byDoublePrint>1:' rev.xml
+option 's:<bPause>false:<bPause>true:' pause.xml
 
 # Checks before the printer library
 code 0
@@ -139,7 +140,8 @@ code 0 getlog -N localhost -L got.txt
 check "getlog" "$(cat $printer/log)" "$(cat got.txt)"
 code -4503 printstart -N localhost -K wrong-key
 for job in "print -X option.xml -I rgb.png -R 1000" "print -X poly.xml -I rgb.png -R 1000 -POLY" \
-	"print -X rev.xml -I rgb.png -R 1000 -REVERSAL" "send -A poly.arx4" circulation "status -S" "number -D" "getlog -L got.txt"; do
+	"print -X rev.xml -I rgb.png -R 1000 -REVERSAL" "print -X pause.xml -I rgb.png -R 1000 -REVERSAL" \
+	"send -A poly.arx4" circulation "status -S" "number -D" "getlog -L got.txt"; do
 	code -1999 $job -N 127.0.0.2
 done
 
