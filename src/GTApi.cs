@@ -261,12 +261,11 @@ class GTApi
 		// 50, Width becomes 149. rcImage is a copy, so the caller's rectangle is unchanged.
 		rcImage.Width += rcImage.X - 1;
 		rcImage.Height += rcImage.Y - 1;
-		IntPtr hBitmap = IntPtr.Zero;
 		try
 		{
 			// GetHbitmap creates a new GDI bitmap handle that the caller owns, so DeleteObject
-			// releases it after the native call returns, or when it throws.
-			hBitmap = (bitmap.GetHbitmap());
+			// releases it after the native call returns.
+			IntPtr hBitmap = (bitmap.GetHbitmap());
 			int iRet = _PrintBitmap(szPrinter, Option, rcImage, hBitmap);
 			DeleteObject(hBitmap);
 			return iRet;
@@ -275,7 +274,6 @@ class GTApi
 		{
 			// Any managed exception, including failure to load the library or to create the bitmap
 			// handle, is reported as -1999.
-			if (hBitmap != IntPtr.Zero) DeleteObject(hBitmap);
 			return -1999;	// GT_UNEXPECTED_ERROR
 		}
 	}
