@@ -166,7 +166,7 @@ internal class Command
             if (paser["AC"].IsExist() && !paser["AC"].IsFilePath())
                 return -3114;
 
-            paser["P"] = "Brother GTX-4 FileOutput";
+            paser["P"] = CmdApi.DummyDriver;
         }
 
         if (paser["L"].IsExist() && paser["O"].IsExist())
@@ -376,7 +376,7 @@ internal class Command
             string szFileName = Option.szFileName;
             
             Option.szFileName = tmp1;
-            result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            result = PrintFile(CmdApi.DummyDriver, Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
             result = GTApi.ReversalData(tmp1, tmp2, Option.byDoublePrint);
@@ -429,7 +429,7 @@ internal class Command
         Option.byHighlight = 5;
         try
         {
-            int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            int result = PrintFile(CmdApi.DummyDriver, Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
             result = GTApi.PolyEData(tmp1, tmp2, phush);
@@ -475,14 +475,14 @@ internal class Command
         Option.byChoke = 10;
         try
         {
-            int result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            int result = PrintFile(CmdApi.DummyDriver, Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
             result = GTApi.SeparateData(tmp1, tmp2, tmp3);
             if (result < 0) return result;
 
             Option.byChoke = (byte)nChoke;
-            result = PrintFile("Brother GTX-4 FileOutput", Option, rcImage, szFile, bWhite, angle);
+            result = PrintFile(CmdApi.DummyDriver, Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
             result = GTApi.StackData_MMB(tmp2, tmp1, 0, (byte)Option.byHighlight, tmp3);
@@ -551,7 +551,7 @@ internal class Command
 
             Option.byTransLayer = 0x01;
             Option.szFileName = tmp1;
-            result = PrintImage("Brother GTX-4 FileOutput", Option, rcImage, angle, BitmapAlpha(Image));
+            result = PrintImage(CmdApi.DummyDriver, Option, rcImage, angle, BitmapAlpha(Image));
             if (result < 0)
             {
                 Image.Dispose();
@@ -824,7 +824,7 @@ internal class Command
         if (!paser["W"].IsNull() && !paser["W"].IsInteger())
             return -4205;
 
-        if (paser["O"].IsNullOrEmpty() || !paser["O"].IsFilePath(".arx4"))
+        if (paser["O"].IsNullOrEmpty() || !paser["O"].IsFilePath(CmdApi.TargetExt))
             return -4204;
 
         return 0;
@@ -849,9 +849,9 @@ internal class Command
             return -4401;
         if (!paser["I"].IsFileExist())
             return -4402;
-        if (paser["W"].IsNullOrEmpty() || !paser["W"].IsFilePath(".arx4"))
+        if (paser["W"].IsNullOrEmpty() || !paser["W"].IsFilePath(CmdApi.TargetExt))
             return -4403;
-        if (paser["C"].IsNullOrEmpty() || !paser["C"].IsFilePath(".arx4"))
+        if (paser["C"].IsNullOrEmpty() || !paser["C"].IsFilePath(CmdApi.TargetExt))
             return -4404;
         return 0;
     }
