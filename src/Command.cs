@@ -341,11 +341,11 @@ internal class Command
 
         var szFileName1 = Option.szFileName;
         var szBothFile = szFileName2 != null ? szFileName2 : Path.GetTempFileName();
-        var szCholeFile = szFileName3 != null ? szFileName3 : Path.GetTempFileName();
-        result = GTApi.SeparateData(szFileName1, szBothFile, szCholeFile);
+        var szColorFile = szFileName3 != null ? szFileName3 : Path.GetTempFileName();
+        result = GTApi.SeparateData(szFileName1, szBothFile, szColorFile);
 
         if (szFileName3 == null)
-            File.Delete(szCholeFile);
+            File.Delete(szColorFile);
 
         if (szFileName2 == null)
             File.Delete(szBothFile);
@@ -422,7 +422,7 @@ internal class Command
 
 
         string tmp1 = Path.GetTempFileName(), tmp2 = Path.GetTempFileName();
-        int phush = (Option.byHighlight - 5) / 2;
+        int nType = (Option.byHighlight - 5) / 2;
         string szFileName = Option.szFileName;
 
         Option.szFileName = tmp1;
@@ -432,7 +432,7 @@ internal class Command
             int result = PrintFile(CmdApi.DummyDriver, Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
-            result = GTApi.PolyEData(tmp1, tmp2, phush);
+            result = GTApi.PolyEData(tmp1, tmp2, nType);
             if (result < 0) return result;
 
             if (szFileName == null)
@@ -468,7 +468,7 @@ internal class Command
 
 
         string tmp1 = Path.GetTempFileName(), tmp2 = Path.GetTempFileName(), tmp3 = Path.GetTempFileName();
-        int nChoke = (int)Option.byChoke;
+        byte byChoke = Option.byChoke;
         string szFileName = Option.szFileName;
 
         Option.szFileName = tmp1;
@@ -481,11 +481,11 @@ internal class Command
             result = GTApi.SeparateData(tmp1, tmp2, tmp3);
             if (result < 0) return result;
 
-            Option.byChoke = (byte)nChoke;
+            Option.byChoke = byChoke;
             result = PrintFile(CmdApi.DummyDriver, Option, rcImage, szFile, bWhite, angle);
             if (result < 0) return result;
 
-            result = GTApi.StackData_MMB(tmp2, tmp1, 0, (byte)Option.byHighlight, tmp3);
+            result = GTApi.StackData_MMB(tmp2, tmp1, 0, Option.byHighlight, tmp3);
             if (result < 0) return result;
 
             if (szFileName == null)
@@ -526,21 +526,21 @@ internal class Command
 
         if (!System.Drawing.Image.IsAlphaPixelFormat(Image.PixelFormat))
         {
-            byte nTemp = Option.byTransLayer;
+            byte byLayer = Option.byTransLayer;
             
             Option.byTransLayer = 0;
             result = PrintImage(szPrinter, Option, rcImage, angle, BitmapBGR(Image, bWhite));
-            Option.byTransLayer = nTemp;
+            Option.byTransLayer = byLayer;
         }
         else if (Option.byInk == 0)
         {
             // α値有り、インク=Transparent
 
-            byte bLayer = Option.byTransLayer;
+            byte byLayer = Option.byTransLayer;
 
             Option.byTransLayer = 0;
             result = PrintImage(szPrinter, Option, rcImage, angle, BitmapBGRA(Image, bWhite));
-            Option.byTransLayer = bLayer;
+            Option.byTransLayer = byLayer;
         }
         else
         {
@@ -781,21 +781,21 @@ internal class Command
         var szFileName = paser["A"].ToFilePath();
 
         var data = new GTDATA(0);
-        string szBMPFile = null;
-        var szImageize = Size.Empty;
+        string szImageFile = null;
+        var szImageSize = Size.Empty;
 
         if (paser["I"].IsExist())
         {
-            szBMPFile = paser["I"].ToFilePath();
+            szImageFile = paser["I"].ToFilePath();
             if (paser["S"].IsExist())
             {
-                szImageize = new Size(
+                szImageSize = new Size(
                     paser["S"].ToInteger(0, 4),
                     paser["S"].ToInteger(4, 4));
             }
         }
 
-        int result = GTApi.ExtractData(szFileName, ref data, szBMPFile, szImageize);
+        int result = GTApi.ExtractData(szFileName, ref data, szImageFile, szImageSize);
         if (result < 0) return result;
 
         if (paser["X"].IsExist())
@@ -834,10 +834,10 @@ internal class Command
     {
         var szFileName1 = paser["I"].ToFilePath();
         var szFileName2 = paser["A"].ToFilePath();
-        var nOffset = paser["W"].IsNullOrEmpty() ? 0 : paser["W"].ToInteger();
+        var nWait = paser["W"].IsNullOrEmpty() ? 0 : paser["W"].ToInteger();
         var szOutFile = paser["O"].ToFilePath();
 
-        int result = GTApi.StackData(szFileName1, szFileName2, nOffset, szOutFile);
+        int result = GTApi.StackData(szFileName1, szFileName2, nWait, szOutFile);
         if (result < 0) return result;
 
         return 0;
@@ -860,9 +860,9 @@ internal class Command
     {
         var szFileName = paser["I"].ToFilePath();
         var szBothFile = paser["W"].ToFilePath();
-        var szCholeFile = paser["C"].ToFilePath();
+        var szColorFile = paser["C"].ToFilePath();
 
-        int result = GTApi.SeparateData(szFileName, szBothFile, szCholeFile);
+        int result = GTApi.SeparateData(szFileName, szBothFile, szColorFile);
         if (result < 0) return result;
 
         return 0;
@@ -940,11 +940,11 @@ internal class Command
     private int ExecuteStatus()
     {
         string szPrinter = paser["P"];
-        string szStatus = paser["S"].ToEmptyOrFilePath();
-        string szOption = paser["O"].ToEmptyOrFilePath();
-        string szModels = paser["M"].ToEmptyOrFilePath();
+        string szStatFile = paser["S"].ToEmptyOrFilePath();
+        string szOptFile = paser["O"].ToEmptyOrFilePath();
+        string szMaintFile = paser["M"].ToEmptyOrFilePath();
 
-        return GTApi.GetStatus(szPrinter, szStatus, szOption, szModels);
+        return GTApi.GetStatus(szPrinter, szStatFile, szOptFile, szMaintFile);
     }
 
     private int CheckNumber()
@@ -988,11 +988,11 @@ internal class Command
     private int ExecuteNumber()
     {
         string szPrinter = paser["P"];
-        string szData = paser["D"].ToEmptyOrFilePath();
-        string szStatus = paser["S"].ToEmptyOrFilePath();
-        string szModels = paser["M"].ToEmptyOrFilePath();
+        string szDigitFile = paser["D"].ToEmptyOrFilePath();
+        string szSerialFile = paser["S"].ToEmptyOrFilePath();
+        string szMacFile = paser["M"].ToEmptyOrFilePath();
 
-        return GTApi.GetNumber(szPrinter, szData, szStatus, szModels);
+        return GTApi.GetNumber(szPrinter, szDigitFile, szSerialFile, szMacFile);
     }
 
     private int CheckStart()
@@ -1102,12 +1102,12 @@ internal class Command
     private int ExecutePickLog()
     {
         var szFileName = paser["L"].ToFilePath();
-        var szStatus = paser["P"].ToFilePath();
-        var szOption = paser["O"].ToFilePath();
-        var szModels = paser["M"].ToFilePath();
-        var nstart = paser["S"].ToGTTime();
+        var szPrintFile = paser["P"].ToFilePath();
+        var szOperFile = paser["O"].ToFilePath();
+        var szMaintFile = paser["M"].ToFilePath();
+        var nStart = paser["S"].ToGTTime();
         var nEnd = paser["E"].ToGTTime();
 
-        return GTApi.PickLog(szFileName, szStatus, szOption, szModels, nstart, nEnd);
+        return GTApi.PickLog(szFileName, szPrintFile, szOperFile, szMaintFile, nStart, nEnd);
     }
 }
