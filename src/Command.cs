@@ -296,7 +296,7 @@ internal class Command
             }
             else
             {
-                var rcCutout = PointsExtensions.RectangeF(PointsExtensions.RotatesAtCenter(rcImage, angle)).Spread();
+                var rcCutout = PointsExtensions.RectangleF(PointsExtensions.RotatesAtCenter(rcImage, angle)).Spread();
                 rcImage.X = ox;
                 rcImage.Y = -rcCutout.Top;
             }
@@ -657,7 +657,7 @@ internal class Command
         Size szPlaten = CmdApi.GetPlatenScale(Option);
 
         var points = PointsExtensions.RotatesAtCenter(rcImage, angle);
-        Rectangle rcCutout = PointsExtensions.RectangeF(points).Spread();
+        Rectangle rcCutout = PointsExtensions.RectangleF(points).Spread();
         points = points.Offsets(0, -rcCutout.Y);
         Array.Resize(ref points, 3);
 

@@ -248,7 +248,7 @@ public static class PointsExtensions {
         return new Rectangle(left, top, right - left, bottom - top);
     }
 
-    public static RectangleF RectangeF(this PointF[] pts) {
+    public static RectangleF RectangleF(this PointF[] pts) {
         float left   = pts.Select(pt => pt.X).Min();
         float right  = pts.Select(pt => pt.X).Max();
         float top    = pts.Select(pt => pt.Y).Min();
