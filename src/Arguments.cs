@@ -12,7 +12,7 @@ public class Arguments {
             if (!Parameters.ContainsKey(key)) {
                 return null;
             }
-            return (string)Parameters[key];
+            return Parameters[key];
         }
         set {
             if (Parameters.ContainsKey(key)) {

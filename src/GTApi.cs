@@ -265,7 +265,7 @@ class GTApi
 		{
 			// GetHbitmap creates a new GDI bitmap handle that the caller owns, so DeleteObject
 			// releases it after the native call returns.
-			IntPtr hBitmap = (bitmap.GetHbitmap());
+			IntPtr hBitmap = bitmap.GetHbitmap();
 			int iRet = _PrintBitmap(szPrinter, Option, rcImage, hBitmap);
 			DeleteObject(hBitmap);
 			return iRet;

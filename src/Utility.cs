@@ -12,10 +12,10 @@ using System.Reflection;
 
 partial class Utility
 {
-	static readonly System.Collections.Generic.Dictionary<System.Type, System.Collections.Generic.Dictionary<string, object>> XmlElementDefaultTable =
-		new System.Collections.Generic.Dictionary<System.Type, System.Collections.Generic.Dictionary<string, object>>
+	static readonly Dictionary<Type, Dictionary<string, object>> XmlElementDefaultTable =
+		new Dictionary<Type, Dictionary<string, object>>
 		{
-			{ typeof(GTOPTION), new System.Collections.Generic.Dictionary<string, object>
+			{ typeof(GTOPTION), new Dictionary<string, object>
 				{
 					{ "byWInkVer", (byte)1 },
 				}
@@ -64,13 +64,13 @@ partial class Utility
 		return bResult;
 	}
 
-	static System.Collections.Generic.HashSet<string> LoadXmlElementNameSet(string file)
+	static HashSet<string> LoadXmlElementNameSet(string file)
 	{
 		var doc = new System.Xml.XmlDocument();
 		doc.Load(file);
 		if (doc.DocumentElement == null) { return null; }
 
-		var set = new System.Collections.Generic.HashSet<string>();
+		var set = new HashSet<string>();
 		foreach (System.Xml.XmlNode node in doc.DocumentElement.ChildNodes)
 		{
 			// Only element children of the root are collected, so text and comments are skipped,
@@ -83,7 +83,7 @@ partial class Utility
 
 	static TYPE ApplyDefaultsForMissingXmlElements<TYPE>(string file, TYPE value)
 	{
-		System.Collections.Generic.Dictionary<string, object> defaults;
+		Dictionary<string, object> defaults;
 		if (!XmlElementDefaultTable.TryGetValue(typeof(TYPE), out defaults)) { return value; }
 
 		var names = LoadXmlElementNameSet(file);
@@ -97,7 +97,7 @@ partial class Utility
 		return (TYPE)boxed;
 	}
 
-	static string ResolveXmlElementName(System.Reflection.FieldInfo field)
+	static string ResolveXmlElementName(FieldInfo field)
 	{
 		var attr = field.GetCustomAttribute<System.Xml.Serialization.XmlElementAttribute>();
 		// A non-empty ElementName overrides the field name, matching what the serializer writes.

@@ -1,7 +1,6 @@
 /*
  * Entry point that returns the exit code from Command.Run.
  */
-using System.Xml.Serialization;
 
 namespace GTX4CMD
 {
