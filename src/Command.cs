@@ -639,15 +639,15 @@ internal class Command
 
         int nWidth = bmp.Width;
         int nHeight = bmp.Height;
-        Bitmap imgDsc = new Bitmap(nWidth, nHeight);
+        Bitmap imgDst = new Bitmap(nWidth, nHeight);
 
-        var g = Graphics.FromImage(imgDsc);
+        var g = Graphics.FromImage(imgDst);
         g.DrawImage(bmp,
             new Rectangle(0, 0, nWidth, nHeight), 0, 0, nWidth, nHeight,
             GraphicsUnit.Pixel, imgattr);
         g.Dispose();
 
-        return imgDsc;
+        return imgDst;
     }
 
     private int PrintImage(string szPrinter, GTOPTION Option, Rectangle rcImage, double angle, Bitmap bmpImage)
